@@ -784,6 +784,9 @@ namespace RemoteViewer
 		public class Drawable
 		{
 			
+			// aapt resource value: 0x7f0200bc
+			public const int HumanPresence = 2130837692;
+			
 			// aapt resource value: 0x7f020000
 			public const int abc_ab_bottom_solid_dark_holo = 2130837504;
 			
@@ -1096,6 +1099,24 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f020067
 			public const int check_circle_black = 2130837607;
 			
+			// aapt resource value: 0x7f0200bd
+			public const int circle_black = 2130837693;
+			
+			// aapt resource value: 0x7f0200be
+			public const int circle_blue = 2130837694;
+			
+			// aapt resource value: 0x7f0200bf
+			public const int circle_green = 2130837695;
+			
+			// aapt resource value: 0x7f0200c0
+			public const int circle_red = 2130837696;
+			
+			// aapt resource value: 0x7f0200c1
+			public const int circle_white = 2130837697;
+			
+			// aapt resource value: 0x7f0200c2
+			public const int circle_yellow = 2130837698;
+			
 			// aapt resource value: 0x7f020068
 			public const int common_rearrange_rest = 2130837608;
 			
@@ -1194,6 +1215,21 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f020088
 			public const int help_white_large = 2130837640;
+			
+			// aapt resource value: 0x7f0200c3
+			public const int ic_menu_preferences = 2130837699;
+			
+			// aapt resource value: 0x7f0200c4
+			public const int ic_view_only_selected = 2130837700;
+			
+			// aapt resource value: 0x7f0200c5
+			public const int thumbnail_add = 2130837701;
+			
+			// aapt resource value: 0x7f0200c6
+			public const int thumbnail_error = 2130837702;
+			
+			// aapt resource value: 0x7f0200c7
+			public const int thumbnail_refresh = 2130837703;
 			
 			// aapt resource value: 0x7f020089
 			public const int zalvebex_icon = 2130837641;
@@ -1361,6 +1397,78 @@ namespace RemoteViewer
 		public class Id
 		{
 			
+			// aapt resource value: 0x7f0c00c4
+			public const int CapNote_Black = 2131493060;
+			
+			// aapt resource value: 0x7f0c00c5
+			public const int CapNote_Blue = 2131493061;
+			
+			// aapt resource value: 0x7f0c00c6
+			public const int CapNote_Green = 2131493062;
+			
+			// aapt resource value: 0x7f0c00c7
+			public const int CapNote_Help_Dialog_OK_Button = 2131493063;
+			
+			// aapt resource value: 0x7f0c00c8
+			public const int CapNote_Help_License = 2131493064;
+			
+			// aapt resource value: 0x7f0c00c9
+			public const int CapNote_Red = 2131493065;
+			
+			// aapt resource value: 0x7f0c00ca
+			public const int CapNote_White = 2131493066;
+			
+			// aapt resource value: 0x7f0c00cb
+			public const int CapNote_Yellow = 2131493067;
+			
+			// aapt resource value: 0x7f0c00cc
+			public const int CapNote_addTextButton = 2131493068;
+			
+			// aapt resource value: 0x7f0c00cd
+			public const int CapNote_buttonDraw = 2131493069;
+			
+			// aapt resource value: 0x7f0c00ce
+			public const int CapNote_buttonHelp = 2131493070;
+			
+			// aapt resource value: 0x7f0c00cf
+			public const int CapNote_buttonRedo = 2131493071;
+			
+			// aapt resource value: 0x7f0c00d0
+			public const int CapNote_buttonShare = 2131493072;
+			
+			// aapt resource value: 0x7f0c00d1
+			public const int CapNote_buttonText = 2131493073;
+			
+			// aapt resource value: 0x7f0c00d2
+			public const int CapNote_buttonUndo = 2131493074;
+			
+			// aapt resource value: 0x7f0c00d3
+			public const int CapNote_cancelTextButton = 2131493075;
+			
+			// aapt resource value: 0x7f0c00d4
+			public const int CapNote_colorButton = 2131493076;
+			
+			// aapt resource value: 0x7f0c00d5
+			public const int CapNote_editTextLine = 2131493077;
+			
+			// aapt resource value: 0x7f0c00d6
+			public const int CapNote_moveSelectionCircle = 2131493078;
+			
+			// aapt resource value: 0x7f0c00d7
+			public const int CapNote_noteEditTextFrame = 2131493079;
+			
+			// aapt resource value: 0x7f0c00d8
+			public const int CopyrightText = 2131493080;
+			
+			// aapt resource value: 0x7f0c00d9
+			public const int EditTextDialogAddress = 2131493081;
+			
+			// aapt resource value: 0x7f0c00da
+			public const int EditTextDialogName = 2131493082;
+			
+			// aapt resource value: 0x7f0c00db
+			public const int EditTextDialogPort = 2131493083;
+			
 			// aapt resource value: 0x7f0c005f
 			public const int UsernameTextView = 2131492959;
 			
@@ -1445,6 +1553,9 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c0061
 			public const int addressTextView = 2131492961;
 			
+			// aapt resource value: 0x7f0c00dc
+			public const int airbaseImageView = 2131493084;
+			
 			// aapt resource value: 0x7f0c000f
 			public const int always = 2131492879;
 			
@@ -1475,8 +1586,14 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c0028
 			public const int buy_with_google = 2131492904;
 			
+			// aapt resource value: 0x7f0c00dd
+			public const int cancelButton = 2131493085;
+			
 			// aapt resource value: 0x7f0c00c1
 			public const int cancelText = 2131493057;
+			
+			// aapt resource value: 0x7f0c00de
+			public const int checkBoxAllowAnalytics = 2131493086;
 			
 			// aapt resource value: 0x7f0c003f
 			public const int checkbox = 2131492927;
@@ -1498,6 +1615,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f0c0088
 			public const int cooldownText = 2131493000;
+			
+			// aapt resource value: 0x7f0c00df
+			public const int coolingTimeText = 2131493087;
 			
 			// aapt resource value: 0x7f0c007b
 			public const int dataPrivacyLink = 2131492987;
@@ -1574,6 +1694,12 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c0087
 			public const int gridNearby = 2131492999;
 			
+			// aapt resource value: 0x7f0c00e0
+			public const int gridViewFavorite = 2131493088;
+			
+			// aapt resource value: 0x7f0c00e1
+			public const int gridViewNearby = 2131493089;
+			
 			// aapt resource value: 0x7f0c00ba
 			public const int helpButton = 2131493050;
 			
@@ -1615,6 +1741,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f0c00a6
 			public const int joystickView = 2131493030;
+			
+			// aapt resource value: 0x7f0c00e2
+			public const int labelTextView = 2131493090;
 			
 			// aapt resource value: 0x7f0c0006
 			public const int listMode = 2131492870;
@@ -1679,6 +1808,12 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c00bb
 			public const int noteViewContainer = 2131493051;
 			
+			// aapt resource value: 0x7f0c00e3
+			public const int okButton = 2131493091;
+			
+			// aapt resource value: 0x7f0c00e4
+			public const int password = 2131493092;
+			
 			// aapt resource value: 0x7f0c0064
 			public const int portEditText = 2131492964;
 			
@@ -1733,6 +1868,12 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c0074
 			public const int privNotice = 2131492980;
 			
+			// aapt resource value: 0x7f0c00e5
+			public const int privacyNotice = 2131493093;
+			
+			// aapt resource value: 0x7f0c00e6
+			public const int privacyNoticeLayout = 2131493094;
+			
 			// aapt resource value: 0x7f0c001f
 			public const int production = 2131492895;
 			
@@ -1760,6 +1901,9 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c00a5
 			public const int remoteImageView = 2131493029;
 			
+			// aapt resource value: 0x7f0c00e7
+			public const int remoteServiceAddressTextView = 2131493095;
+			
 			// aapt resource value: 0x7f0c00a4
 			public const int remoteView = 2131493028;
 			
@@ -1781,17 +1925,26 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c004e
 			public const int screen = 2131492942;
 			
+			// aapt resource value: 0x7f0c00e8
+			public const int screenCapLayout = 2131493096;
+			
 			// aapt resource value: 0x7f0c00b1
 			public const int screencapBar = 2131493041;
 			
 			// aapt resource value: 0x7f0c00b0
 			public const int screencapBarContainer = 2131493040;
 			
+			// aapt resource value: 0x7f0c00e9
+			public const int screencapNoteView = 2131493097;
+			
 			// aapt resource value: 0x7f0c00b4
 			public const int screencapNoteViewBar = 2131493044;
 			
 			// aapt resource value: 0x7f0c00b3
 			public const int screencapNoteViewBarContainer = 2131493043;
+			
+			// aapt resource value: 0x7f0c00ea
+			public const int screencapNoteViewContainer = 2131493098;
 			
 			// aapt resource value: 0x7f0c0082
 			public const int scrollView1 = 2131492994;
@@ -1832,6 +1985,30 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c0023
 			public const int selectionDetails = 2131492899;
 			
+			// aapt resource value: 0x7f0c00eb
+			public const int settingBeepWhenTouch = 2131493099;
+			
+			// aapt resource value: 0x7f0c00ec
+			public const int settingRetryTimeout = 2131493100;
+			
+			// aapt resource value: 0x7f0c00ed
+			public const int settingShowDiagnosis = 2131493101;
+			
+			// aapt resource value: 0x7f0c00ee
+			public const int settingTouchFeedback = 2131493102;
+			
+			// aapt resource value: 0x7f0c00ef
+			public const int settingViewOnly = 2131493103;
+			
+			// aapt resource value: 0x7f0c00f0
+			public const int settingWakelock = 2131493104;
+			
+			// aapt resource value: 0x7f0c00f1
+			public const int settingshowScreencap = 2131493105;
+			
+			// aapt resource value: 0x7f0c00f2
+			public const int settingshowStatusbar = 2131493106;
+			
 			// aapt resource value: 0x7f0c0096
 			public const int share = 2131493014;
 			
@@ -1840,6 +2017,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f0c0040
 			public const int shortcut = 2131492928;
+			
+			// aapt resource value: 0x7f0c00f3
+			public const int showAnalyticsNoticeLayout = 2131493107;
 			
 			// aapt resource value: 0x7f0c006f
 			public const int showAnalyticsNotice_layout = 2131492975;
@@ -1877,6 +2057,9 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c0030
 			public const int split_action_bar = 2131492912;
 			
+			// aapt resource value: 0x7f0c00f4
+			public const int statusBarLayout = 2131493108;
+			
 			// aapt resource value: 0x7f0c0021
 			public const int strict_sandbox = 2131492897;
 			
@@ -1889,6 +2072,9 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c001c
 			public const int terrain = 2131492892;
 			
+			// aapt resource value: 0x7f0c00f5
+			public const int test_actionbar = 2131493109;
+			
 			// aapt resource value: 0x7f0c0098
 			public const int text = 2131493016;
 			
@@ -1900,6 +2086,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f0c0085
 			public const int textView2 = 2131492997;
+			
+			// aapt resource value: 0x7f0c00f6
+			public const int textViewAllowAnalytics = 2131493110;
 			
 			// aapt resource value: 0x7f0c003d
 			public const int title = 2131492925;
@@ -1922,11 +2111,20 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0c0076
 			public const int upgrade = 2131492982;
 			
+			// aapt resource value: 0x7f0c00f7
+			public const int upgradeLayout = 2131493111;
+			
 			// aapt resource value: 0x7f0c0075
 			public const int upgrade_layout = 2131492981;
 			
 			// aapt resource value: 0x7f0c000e
 			public const int useLogo = 2131492878;
+			
+			// aapt resource value: 0x7f0c00f8
+			public const int username = 2131493112;
+			
+			// aapt resource value: 0x7f0c00f9
+			public const int viewOnlyButton = 2131493113;
 			
 			// aapt resource value: 0x7f0c0067
 			public const int viewOnlyCheckBox = 2131492967;
@@ -1980,6 +2178,42 @@ namespace RemoteViewer
 		
 		public class Layout
 		{
+			
+			// aapt resource value: 0x7f03002f
+			public const int AnalyticsDialog = 2130903087;
+			
+			// aapt resource value: 0x7f030030
+			public const int CapNote_Help_Dialog = 2130903088;
+			
+			// aapt resource value: 0x7f030031
+			public const int Capnote_Color_Dialog = 2130903089;
+			
+			// aapt resource value: 0x7f030032
+			public const int ConnectionEntryDialog = 2130903090;
+			
+			// aapt resource value: 0x7f030033
+			public const int DiscoveryActivity = 2130903091;
+			
+			// aapt resource value: 0x7f030034
+			public const int LoginDialog = 2130903092;
+			
+			// aapt resource value: 0x7f030035
+			public const int RemoteServiceEntryElement = 2130903093;
+			
+			// aapt resource value: 0x7f030036
+			public const int RemoteServiceNameElement = 2130903094;
+			
+			// aapt resource value: 0x7f030037
+			public const int ScreenCapNote = 2130903095;
+			
+			// aapt resource value: 0x7f030038
+			public const int SecurityRecommendationsDialog = 2130903096;
+			
+			// aapt resource value: 0x7f030039
+			public const int Settings = 2130903097;
+			
+			// aapt resource value: 0x7f03003a
+			public const int WarningDialog = 2130903098;
 			
 			// aapt resource value: 0x7f030000
 			public const int abc_action_bar_decor = 2130903040;
@@ -2170,6 +2404,9 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0600ae
 			public const int Attention = 2131099822;
 			
+			// aapt resource value: 0x7f0600b6
+			public const int CapNote_SelectColor = 2131099830;
+			
 			// aapt resource value: 0x7f0600ac
 			public const int IXVIVAN_Accept = 2131099820;
 			
@@ -2227,6 +2464,9 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0600b4
 			public const int SelectToUndo = 2131099828;
 			
+			// aapt resource value: 0x7f0600b7
+			public const int ShareIconHelpText = 2131099831;
+			
 			// aapt resource value: 0x7f060007
 			public const int abc_action_bar_home_description = 2131099655;
 			
@@ -2272,11 +2512,20 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f060062
 			public const int add_connection = 2131099746;
 			
+			// aapt resource value: 0x7f0600b8
+			public const int add_favorite_dialog_title = 2131099832;
+			
 			// aapt resource value: 0x7f06006a
 			public const int add_to_favorite = 2131099754;
 			
+			// aapt resource value: 0x7f0600b9
+			public const int add_to_favorites = 2131099833;
+			
 			// aapt resource value: 0x7f060070
 			public const int address = 2131099760;
+			
+			// aapt resource value: 0x7f0600ba
+			public const int address_already_exist = 2131099834;
 			
 			// aapt resource value: 0x7f060085
 			public const int airplus_connected = 2131099781;
@@ -2319,6 +2568,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f060035
 			public const int application_error = 2131099701;
+			
+			// aapt resource value: 0x7f0600bb
+			public const int as_is = 2131099835;
 			
 			// aapt resource value: 0x7f060039
 			public const int buy_button = 2131099705;
@@ -2446,8 +2698,20 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f06006d
 			public const int connection_timeout = 2131099757;
 			
+			// aapt resource value: 0x7f0600bc
+			public const int coolingDlgMsg = 2131099836;
+			
+			// aapt resource value: 0x7f0600bd
+			public const int cooling_time = 2131099837;
+			
+			// aapt resource value: 0x7f0600be
+			public const int coolingtime7mins = 2131099838;
+			
 			// aapt resource value: 0x7f060041
 			public const int copyright = 2131099713;
+			
+			// aapt resource value: 0x7f0600bf
+			public const int disclaimer = 2131099839;
 			
 			// aapt resource value: 0x7f060053
 			public const int disconnectin = 2131099731;
@@ -2460,6 +2724,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f060063
 			public const int edit_connection = 2131099747;
+			
+			// aapt resource value: 0x7f0600c0
+			public const int edit_favorite_dialog_title = 2131099840;
 			
 			// aapt resource value: 0x7f060075
 			public const int eight_bit_grayscale = 2131099765;
@@ -2497,6 +2764,12 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f060081
 			public const int insufficient_credentials = 2131099777;
 			
+			// aapt resource value: 0x7f0600c1
+			public const int internal_failure = 2131099841;
+			
+			// aapt resource value: 0x7f0600c2
+			public const int invalid_address = 2131099842;
+			
 			// aapt resource value: 0x7f060065
 			public const int invalid_ip_address = 2131099749;
 			
@@ -2508,6 +2781,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f060057
 			public const int keep_device_awake_during_connection = 2131099735;
+			
+			// aapt resource value: 0x7f0600c3
+			public const int login_dialog_title = 2131099843;
 			
 			// aapt resource value: 0x7f06007f
 			public const int login_title = 2131099775;
@@ -2542,14 +2818,29 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f06005e
 			public const int nearby = 2131099742;
 			
+			// aapt resource value: 0x7f0600c4
+			public const int network_failure = 2131099844;
+			
 			// aapt resource value: 0x7f060087
 			public const int new_version_available = 2131099783;
+			
+			// aapt resource value: 0x7f0600c5
+			public const int new_version_message = 2131099845;
+			
+			// aapt resource value: 0x7f0600c6
+			public const int new_version_title = 2131099846;
+			
+			// aapt resource value: 0x7f0600c7
+			public const int no_remote_service_available = 2131099847;
 			
 			// aapt resource value: 0x7f060040
 			public const int no_zalvebex_found = 2131099712;
 			
 			// aapt resource value: 0x7f06007e
 			public const int password = 2131099774;
+			
+			// aapt resource value: 0x7f0600c8
+			public const int populating_remote_service_list = 2131099848;
 			
 			// aapt resource value: 0x7f060071
 			public const int port = 2131099761;
@@ -2581,14 +2872,59 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f0600a8
 			public const int privNotice_section_title = 2131099816;
 			
+			// aapt resource value: 0x7f0600c9
+			public const int progress_dialog_connection = 2131099849;
+			
+			// aapt resource value: 0x7f0600ca
+			public const int provide_retry_in_a_range = 2131099850;
+			
 			// aapt resource value: 0x7f06003b
 			public const int quit_button = 2131099707;
+			
+			// aapt resource value: 0x7f0600cb
+			public const int refresh = 2131099851;
 			
 			// aapt resource value: 0x7f060044
 			public const int refresh_button = 2131099716;
 			
+			// aapt resource value: 0x7f0600cc
+			public const int remainingTimeDlgTitle = 2131099852;
+			
 			// aapt resource value: 0x7f060060
 			public const int remote_servers = 2131099744;
+			
+			// aapt resource value: 0x7f0600cd
+			public const int remote_service_discovery_completed = 2131099853;
+			
+			// aapt resource value: 0x7f0600ce
+			public const int remoteview_protocol_error_air_plus_connected = 2131099854;
+			
+			// aapt resource value: 0x7f0600cf
+			public const int remoteview_protocol_error_connection_error = 2131099855;
+			
+			// aapt resource value: 0x7f0600d0
+			public const int remoteview_protocol_error_disabled_by_user = 2131099856;
+			
+			// aapt resource value: 0x7f0600d1
+			public const int remoteview_protocol_error_incorrect_credentials = 2131099857;
+			
+			// aapt resource value: 0x7f0600d2
+			public const int remoteview_protocol_error_insufficient_rights = 2131099858;
+			
+			// aapt resource value: 0x7f0600d3
+			public const int remoteview_protocol_error_invalid_protocol_version_number = 2131099859;
+			
+			// aapt resource value: 0x7f0600d4
+			public const int remoteview_protocol_error_maximum_connections_exceeded = 2131099860;
+			
+			// aapt resource value: 0x7f0600d5
+			public const int remoteview_protocol_error_undefined = 2131099861;
+			
+			// aapt resource value: 0x7f0600d6
+			public const int remoteview_protocol_timeout = 2131099862;
+			
+			// aapt resource value: 0x7f0600d7
+			public const int remove = 2131099863;
 			
 			// aapt resource value: 0x7f060069
 			public const int remove_from_favorite = 2131099753;
@@ -2628,6 +2964,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f06009b
 			public const int select_color = 2131099803;
+			
+			// aapt resource value: 0x7f0600d8
+			public const int settings = 2131099864;
 			
 			// aapt resource value: 0x7f060045
 			public const int settings_button = 2131099717;
@@ -2692,6 +3031,12 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f06004d
 			public const int upgrade_section = 2131099725;
 			
+			// aapt resource value: 0x7f0600d9
+			public const int usage10mins = 2131099865;
+			
+			// aapt resource value: 0x7f0600da
+			public const int usage_warning_trial = 2131099866;
+			
 			// aapt resource value: 0x7f06007c
 			public const int username = 2131099772;
 			
@@ -2703,6 +3048,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f06005c
 			public const int view_only = 2131099740;
+			
+			// aapt resource value: 0x7f0600db
+			public const int view_only_configuration = 2131099867;
 			
 			// aapt resource value: 0x7f06005d
 			public const int view_only_mode = 2131099741;
@@ -2740,6 +3088,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f070098
 			public const int ActionBarProgressBar = 2131165336;
+			
+			// aapt resource value: 0x7f07009a
+			public const int NoTitleDialog = 2131165338;
 			
 			// aapt resource value: 0x7f070099
 			public const int PreLoginDialogTheme = 2131165337;
@@ -3187,6 +3538,9 @@ namespace RemoteViewer
 			
 			// aapt resource value: 0x7f070000
 			public const int Widget_MediaRouter_MediaRouteButton = 2131165184;
+			
+			// aapt resource value: 0x7f07009b
+			public const int theme_HelpDialog = 2131165339;
 			
 			static Style()
 			{
