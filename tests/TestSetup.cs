@@ -1,4 +1,22 @@
+using System;
+using System.IO;
 using Xunit;
 
 // The Android stand-in and the app's managers keep process-wide state, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// The app's managers keep the data folder they first see, so the whole run uses this one.
+    /// </summary>
+    static class TestData
+    {
+        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "rv-tests-" + Guid.NewGuid().ToString("N"));
+
+        public static void Use()
+        {
+            Android.App.Application.DataDir = Dir;
+        }
+    }
+}

@@ -231,11 +231,11 @@ namespace RemoteViewer
             nearbyAdapter.StartDiscovery();
             gridViewNearby.ItemClick += delegate(object sender, AdapterView.ItemClickEventArgs e)
             {
-                // Tapping position 0 restarts discovery. Nearby entries connect on DEFAULT_PORT
-                // here, while the long-press "connect" action uses the entry's RemoteDisplayPort.
+                // Tapping position 0 restarts discovery. Nearby entries connect on the port
+                // they announced, as the long-press "connect" action does.
                 if (e.Position > 0)
                 {
-                    StartConnection(nearbyAdapter[e.Position].HostString);
+                    StartConnection(nearbyAdapter[e.Position].HostString, nearbyAdapter[e.Position].RemoteDisplayPort);
                 }
                 else
                 {
@@ -1365,7 +1365,7 @@ namespace RemoteViewer
 
             private void refreshTextViewVisibility()
             {
-                if (Count > 0)
+                if (Count > 1)
                 {
                     mActivity.favoriteEmptyTextView.Visibility = ViewStates.Gone;
                 }
@@ -1510,7 +1510,7 @@ namespace RemoteViewer
 
             private void refreshTextViewVisibility()
             {
-                if (Count > 0)
+                if (Count > 1)
                 {
                     mActivity.nearbyEmptyTextView.Visibility = ViewStates.Gone;
                 }

@@ -2965,6 +2965,12 @@ namespace RemoteViewer
 			// aapt resource value: 0x7f06009b
 			public const int select_color = 2131099803;
 			
+			// aapt resource value: 0x7f0600dc
+			public const int session_time = 2131099868;
+			
+			// aapt resource value: 0x7f0600dd
+			public const int session_time_over = 2131099869;
+			
 			// aapt resource value: 0x7f0600d8
 			public const int settings = 2131099864;
 			

@@ -17,8 +17,6 @@ using Orientation = Android.Content.Res.Orientation;
 using System.IO;
 using ZALVEBEX.Utils;
 using Android.Views.InputMethods;
-using Android.Graphics.Drawables;
-using Android.Gms.Analytics;
 using Android.Content.Res;
 using Android.Text.Method;
 
@@ -102,7 +100,7 @@ namespace RemoteViewer
 				string temppath = Util.GetCacheDirectory();
 				// Always the same file name, so each share overwrites the previous image.
 				sharefile = new Java.IO.File(temppath, "ToShare.jpg");
-				using (FileStream fs = System.IO.File.OpenWrite(sharefile.AbsolutePath))
+				using (FileStream fs = System.IO.File.Create(sharefile.AbsolutePath))
 				{
 					drawnBitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, fs);
 				}

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Collections.Generic;
-using Android.Net.Wifi;
 using Android.Content;
 using Android.App;
 using Android.Runtime;
@@ -355,7 +354,7 @@ namespace ZALVEBEX
 
 			String thumbnail = serviceFlag.HasFlag (DiscoverableServices.REMOTEVIEWERTHUMB) ? RemoteApplication.AIR_THUMBNAIL_FILENAME : null;
 
-			return new RemoteApplication (devName, serverIp, airPort, airPlusPort, thumbnail);
+			return new RemoteApplication (devName, serverIp, airPlusPort, airPort, thumbnail);
 		}
 		/// Constructs the bytes of the water fire query.
 		byte[] GenerateV01Query (ushort bitmask) {

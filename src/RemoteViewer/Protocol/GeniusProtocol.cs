@@ -295,7 +295,7 @@ namespace RemoteViewer.Protocol {
               keepSpinning = false;                    
           }
       }
-      catch
+      catch (Exception e) when (!(e is ProtocolException))
       {
           stopwatch.Stop();
           throw new ProtocolException(ProtocolError.ConnectionError);        
@@ -306,7 +306,7 @@ namespace RemoteViewer.Protocol {
       try {
         networkStream = tcpClient.GetStream();
       }
-      catch (IOException) {
+      catch (Exception) {
         throw new ProtocolException(ProtocolError.ConnectionError);        
       }
 
@@ -335,7 +335,7 @@ namespace RemoteViewer.Protocol {
         NotifyConnected();
 
         // Start the frame data decoding thread
-        new Thread(DecodeBufferData).Start();
+        new Thread(DecodeBufferData) { IsBackground = true }.Start();
       }
   
       
@@ -556,7 +556,7 @@ namespace RemoteViewer.Protocol {
                             SetupUpdateOrRefreshRequest(request);
                             StartFPS();
                             // Start the frame data decoding thread
-                            new Thread(DecodeBufferData).Start();
+                            new Thread(DecodeBufferData) { IsBackground = true }.Start();
                             break;
                     
                     case ConnectionState.CONNECTED:
@@ -599,7 +599,7 @@ namespace RemoteViewer.Protocol {
                     }
                 }
                 else {
-                    Trace.Debug(e.StackTrace);
+                    ZALVEBEX.Utils.Trace.Debug(e.StackTrace);
                     AbortConnection();
                     Thread.Sleep(3000);
                 }

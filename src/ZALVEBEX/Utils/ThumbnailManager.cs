@@ -481,7 +481,7 @@ namespace ZALVEBEX.Utils
 
                 // HEAD request with a 1000 ms timeout. Any exception or a missing header counts as
                 // FAIL.
-                HttpWebRequest httpWebRequest = new HttpWebRequest (ra.ThumbnailUrl);
+                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create (ra.ThumbnailUrl);
                 httpWebRequest.Timeout = 1000;
                 httpWebRequest.Method = "HEAD";
 

@@ -4,7 +4,6 @@ using System.Text;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
-using Android.Graphics.Drawables;
 using Android.Views;
 using Android.Widget;
 using System.Xml;
