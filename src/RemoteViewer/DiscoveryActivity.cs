@@ -871,39 +871,7 @@ namespace RemoteViewer
                         return;
                     }
 
-                    string errorMessage = null;
-                    switch (error)
-                    {
-                        case ProtocolError.Timeout:
-                            errorMessage = GetString(Resource.String.remoteview_protocol_timeout);
-                            break;
-                        case ProtocolError.IncorrectCredentials:
-                            errorMessage = GetString(Resource.String.remoteview_protocol_error_incorrect_credentials);
-                            break;
-                        case ProtocolError.InsufficientRights:
-                            errorMessage = GetString(Resource.String.remoteview_protocol_error_insufficient_rights);
-                            break;
-                        case ProtocolError.DisabledByUser:
-                            errorMessage = GetString(Resource.String.remoteview_protocol_error_disabled_by_user);
-                            break;
-                        case ProtocolError.MaximumConnectionsExceeded:
-                            errorMessage = GetString(Resource.String.remoteview_protocol_error_maximum_connections_exceeded);
-                            break;
-                        case ProtocolError.AirPlusConnected:
-                            errorMessage = GetString(Resource.String.remoteview_protocol_error_air_plus_connected);
-                            break;
-                        case ProtocolError.InvalidProtocolVersionNumber:
-                            errorMessage = GetString(Resource.String.remoteview_protocol_error_invalid_protocol_version_number);
-                            break;
-                        case ProtocolError.ConnectionError:
-                            errorMessage = GetString(Resource.String.remoteview_protocol_error_connection_error);
-                            break;
-
-                        default:
-                            // Unlisted errors show a generic message followed by the enum name.
-                            errorMessage = GetString(Resource.String.remoteview_protocol_error_undefined) + " " + error.ToString();
-                            break;
-                    }
+                    string errorMessage = ProtocolErrorMessage(mContext, error);
 
                     Toast.MakeText(mContext, errorMessage, ToastLength.Short).Show();
                 }
@@ -920,6 +888,47 @@ namespace RemoteViewer
 
 
 
+
+        /// <summary>
+        /// The message shown for a protocol error, here and in the remote view.
+        /// </summary>
+        internal static string ProtocolErrorMessage(Context context, ProtocolError error)
+        {
+            string errorMessage = null;
+            switch (error)
+            {
+                case ProtocolError.Timeout:
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_timeout);
+                    break;
+                case ProtocolError.IncorrectCredentials:
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_error_incorrect_credentials);
+                    break;
+                case ProtocolError.InsufficientRights:
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_error_insufficient_rights);
+                    break;
+                case ProtocolError.DisabledByUser:
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_error_disabled_by_user);
+                    break;
+                case ProtocolError.MaximumConnectionsExceeded:
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_error_maximum_connections_exceeded);
+                    break;
+                case ProtocolError.AirPlusConnected:
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_error_air_plus_connected);
+                    break;
+                case ProtocolError.InvalidProtocolVersionNumber:
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_error_invalid_protocol_version_number);
+                    break;
+                case ProtocolError.ConnectionError:
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_error_connection_error);
+                    break;
+
+                default:
+                    // Unlisted errors show a generic message followed by the enum name.
+                    errorMessage = context.GetString(Resource.String.remoteview_protocol_error_undefined) + " " + error.ToString();
+                    break;
+            }
+            return errorMessage;
+        }
 
         /* dialogs for Analytics, Security, Warning, and login */
 

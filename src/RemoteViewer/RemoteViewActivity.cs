@@ -266,7 +266,7 @@ namespace RemoteViewer
         {
             RunOnUiThread(delegate
             {
-                string message = ErrorMessage(error);
+                string message = DiscoveryActivity.ProtocolErrorMessage(this, error);
                 if (willThreadTerminate)
                 {
                     Toast.MakeText(this, message, ToastLength.Short).Show();
@@ -280,34 +280,6 @@ namespace RemoteViewer
                     indicatorProgressBar.Visibility = ViewStates.Visible;
                 }
             });
-        }
-
-        /// <summary>
-        /// The texts DiscoveryActivity shows for the same errors.
-        /// </summary>
-        private string ErrorMessage(ProtocolError error)
-        {
-            switch (error)
-            {
-                case ProtocolError.Timeout:
-                    return GetString(Resource.String.remoteview_protocol_timeout);
-                case ProtocolError.IncorrectCredentials:
-                    return GetString(Resource.String.remoteview_protocol_error_incorrect_credentials);
-                case ProtocolError.InsufficientRights:
-                    return GetString(Resource.String.remoteview_protocol_error_insufficient_rights);
-                case ProtocolError.DisabledByUser:
-                    return GetString(Resource.String.remoteview_protocol_error_disabled_by_user);
-                case ProtocolError.MaximumConnectionsExceeded:
-                    return GetString(Resource.String.remoteview_protocol_error_maximum_connections_exceeded);
-                case ProtocolError.AirPlusConnected:
-                    return GetString(Resource.String.remoteview_protocol_error_air_plus_connected);
-                case ProtocolError.InvalidProtocolVersionNumber:
-                    return GetString(Resource.String.remoteview_protocol_error_invalid_protocol_version_number);
-                case ProtocolError.ConnectionError:
-                    return GetString(Resource.String.remoteview_protocol_error_connection_error);
-                default:
-                    return GetString(Resource.String.remoteview_protocol_error_undefined) + " " + error.ToString();
-            }
         }
 
         /// <summary>
