@@ -44,9 +44,7 @@ namespace Tests
             if (Directory.Exists (Path.Combine (dataDir, "shared_prefs"))) {
                 Directory.Delete (Path.Combine (dataDir, "shared_prefs"), true);
             }
-            foreach (var app in favorites.GetSnapshot ()) {
-                favorites.RemoveFromFavorites (app);
-            }
+            TestData.RemoveFavorites ();
             preferences.FirstUse = false;
             preferences.AllowAnalytics = false;
             preferences.BeepWhenTouch = false;

@@ -32,8 +32,7 @@ namespace Tests
             favorites = AirFavoritesManager.Instance;
             discovery = AirDiscoveryManager.Instance;
             preferences = AirPreferenceManager.Instance;
-            favorites.Discovery = discovery;
-            discovery.Favorites = favorites;
+            TestData.UseManagers ();
             Reset ();
         }
 
@@ -44,9 +43,7 @@ namespace Tests
 
         void Reset ()
         {
-            foreach (var app in favorites.GetSnapshot ()) {
-                favorites.RemoveFromFavorites (app);
-            }
+            TestData.RemoveFavorites ();
             preferences.FirstUse = true;
             preferences.AllowAnalytics = false;
             preferences.ShowDiagnosis = false;

@@ -22,24 +22,14 @@ namespace Tests
 
         public PanelDiscoveryTests ()
         {
-            TestData.Use ();
+            TestData.UseManagers ();
             favorites = AirFavoritesManager.Instance;
             discovery = AirDiscoveryManager.Instance;
-            favorites.Discovery = discovery;
-            discovery.Favorites = favorites;
-            RemoveFavorites ();
         }
 
         public void Dispose ()
         {
-            RemoveFavorites ();
-        }
-
-        void RemoveFavorites ()
-        {
-            foreach (var app in favorites.GetSnapshot ()) {
-                favorites.RemoveFromFavorites (app);
-            }
+            TestData.RemoveFavorites ();
         }
 
         static PanelServer StartPanel (params string[] args)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Xunit;
+using ZALVEBEX.Utils;
 
 // The Android stand-in and the app's managers keep process-wide state, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,6 +18,23 @@ namespace Tests
         public static void Use()
         {
             Android.App.Application.DataDir = Dir;
+        }
+
+        /// <summary>
+        /// Links the two managers as the app's OnCreate does, with no favourites left.
+        /// </summary>
+        public static void UseManagers()
+        {
+            Use();
+            AirFavoritesManager.Instance.Discovery = AirDiscoveryManager.Instance;
+            AirDiscoveryManager.Instance.Favorites = AirFavoritesManager.Instance;
+            RemoveFavorites();
+        }
+
+        public static void RemoveFavorites()
+        {
+            foreach (var app in AirFavoritesManager.Instance.GetSnapshot())
+                AirFavoritesManager.Instance.RemoveFromFavorites(app);
         }
     }
 }
