@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Android.Runtime;
 using Panel;
+using RemoteViewer;
 using RemoteViewer.Protocol;
 using Xunit;
 
@@ -41,6 +43,37 @@ namespace Tests
             var panel = new PanelServer (new[] { "--port", "0", "--http", "0", "--size", "64x48" }.Concat (args).ToArray ());
             panel.Start ();
             return panel;
+        }
+
+        // A panel that takes one connection and answers it as serve writes; for answers the stand-in never gives.
+        internal static TcpListener FakePanel (Action<NetworkStream> serve)
+        {
+            var server = new TcpListener (IPAddress.Loopback, 0);
+            server.Start ();
+            new Thread (() => {
+                try {
+                    using (var client = server.AcceptTcpClient ())
+                        serve (client.GetStream ());
+                } catch (IOException) {
+                }
+            }) { IsBackground = true }.Start ();
+            return server;
+        }
+
+        internal static void Read (NetworkStream s, int count)
+        {
+            var buffer = new byte [count];
+            for (int n = 0, r; n < count; n += r) {
+                r = s.Read (buffer, n, count - n);
+                if (r == 0)
+                    throw new IOException ();
+            }
+        }
+
+        internal static void Write (NetworkStream s, params ushort[] words)
+        {
+            foreach (ushort w in words)
+                s.Write (BitConverter.GetBytes (w), 0, 2);
         }
 
         [Theory]
@@ -127,6 +160,70 @@ namespace Tests
                     Assert.Equal (after, listener.Frame);
                 } finally {
                     protocol.AbortConnection ();
+                }
+            }
+        }
+
+        [Fact]
+        public void UncompressedSectionIsTheFrame ()
+        {
+            byte[] pixels = { 1, 2, 3, 4, 5, 6, 7, 8 };
+            var server = FakePanel (s => {
+                Read (s, 16);
+                Write (s, 0x0101, 6, 0, 0, 0, 0, 0, 0);
+                Read (s, 8);
+                Write (s, 0x0103, 4, 2, 1);
+                while (true) {
+                    Read (s, 2);
+                    Write (s, 0x0105, 1, 1, 0, 8, 0);
+                    s.Write (pixels, 0, 8);
+                }
+            });
+            var listener = new Listener ();
+            var protocol = Start (((IPEndPoint)server.LocalEndpoint).Port, listener);
+            try {
+                Assert.True (listener.Framed.WaitOne (5000));
+                Assert.Equal (pixels, listener.Frame);
+                Assert.True (listener.Framed.WaitOne (5000));
+            } finally {
+                protocol.AbortConnection ();
+                server.Stop ();
+            }
+        }
+
+        [Fact]
+        public void PanelClosingTheConnectionGivesStreamReadTimeOut ()
+        {
+            var server = FakePanel (s => Read (s, 16));
+            var listener = new Listener ();
+            var protocol = Start (((IPEndPoint)server.LocalEndpoint).Port, listener);
+            try {
+                Assert.True (listener.Failed.WaitOne (5000));
+                Assert.Equal (ProtocolError.StreamReadTimeOut, listener.Error);
+            } finally {
+                protocol.AbortConnection ();
+                server.Stop ();
+            }
+        }
+
+        [Fact]
+        public void AProtocolDestroyedWithoutStopIsStartedAgainByTheNextOne ()
+        {
+            TestData.Use ();
+            var app = new RemoteViewerApplication (IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
+            app.OnCreate ();
+            using (var panel = StartPanel ()) {
+                app.CreateGeniusProtocol ("127.0.0.1", panel.Port);
+                app.StartGeniusProtocol (new Listener ());
+                app.DestroyGeniusProtocol ();
+
+                var listener = new Listener ();
+                app.CreateGeniusProtocol ("127.0.0.1", panel.Port);
+                app.StartGeniusProtocol (listener);
+                try {
+                    Assert.True (listener.Framed.WaitOne (5000));
+                } finally {
+                    app.DestroyGeniusProtocol ();
                 }
             }
         }

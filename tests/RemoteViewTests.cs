@@ -58,5 +58,38 @@ namespace Tests
                 }
             }
         }
+
+        [Fact]
+        public void AfterTheLoginTheProgressStaysUntilThePanelAnswers ()
+        {
+            AirPreferenceManager.Instance.FirstUse = false;
+            AirPreferenceManager.Instance.ViewOnlyEnabled = true;
+            // No cooldown from an earlier session.
+            if (Directory.Exists (Path.Combine (TestData.Dir, "shared_prefs")))
+                Directory.Delete (Path.Combine (TestData.Dir, "shared_prefs"), true);
+            // The panel asks for a login and then never answers it.
+            var server = ProtocolTests.FakePanel (s => {
+                ProtocolTests.Read (s, 16);
+                ProtocolTests.Write (s, 0x0101, 6, 0, 1, 0, 0, 0, 0);
+                ProtocolTests.Read (s, 1 << 16);
+            });
+            int port = ((System.Net.IPEndPoint)server.LocalEndpoint).Port;
+            using (var host = new Host (TestData.Dir)) {
+                host.Start ();
+                Func<string[], string> run = commands => string.Concat (commands.Select (host.Execute));
+                try {
+                    run (new[] { "item gridViewFavorite 0", "type EditTextDialogAddress 127.0.0.1", "type EditTextDialogPort " + port, "button positive",
+                        "tap \"127.0.0.1 (" + port + ")\"", "until \"Log in to the panel\"", "type username admin", "type password secret" });
+                    string screen = run (new[] { "button positive", "screen" });
+                    Assert.DoesNotContain ("Log in to the panel", screen);
+                    Assert.Contains ("dialog ProgressDialog\n  message \"Connecting...\"\n  button positive \"Cancel\"", screen);
+                    run (new[] { "button positive" });
+                } finally {
+                    AirPreferenceManager.Instance.ViewOnlyEnabled = false;
+                    TestData.RemoveFavorites ();
+                    server.Stop ();
+                }
+            }
+        }
     }
 }

@@ -1089,12 +1089,14 @@ namespace RemoteViewer
             }
 
             /// <summary>
-            /// Any dismissal of the login dialog also closes the connection progress dialog and
-            /// drops the login dialog. The next login request then builds a fresh one.
+            /// A cancelled login also closes the connection progress dialog; after OK it stays until
+            /// the connection succeeds or fails. Either way the login dialog is dropped, and the
+            /// next login request builds a fresh one.
             /// </summary>
             public void OnDismiss(IDialogInterface i)
             {
-                mSelfActivity.progressDialog.Dismiss();
+                if (mCancelLogin)
+                    mSelfActivity.progressDialog.Dismiss();
                 mSelfActivity.destroyLoginDialog();
             }
         }

@@ -115,6 +115,7 @@ namespace RemoteViewer
             if (this.GeniusProtocol != null) {
                 this.GeniusProtocol.StopCommunication();
                 this.GeniusProtocol.AbortConnection();
+                this.isGeniusProtocolStarted = false;
                 // Clearing the reference lets the next CreateGeniusProtocol call build a new
                 // instance with fresh settings.
                 this.GeniusProtocol = null;

@@ -57,6 +57,7 @@ namespace RemoteViewer
 
 
 		Java.IO.File sharefile;
+		bool globalLayoutAdded;
         private ScreenCapNoteActivity mContext;
 
         protected override void OnCreate (Bundle bundle)
@@ -142,18 +143,21 @@ namespace RemoteViewer
 
 				// Add a global layout listener to listen for soft keyboard
 				View rootview = this.Window.DecorView;
-				// A new GlobalLayout handler is added on every touch of the text button and none
-				// is ever removed, so each later layout pass runs all of them.
-				rootview.ViewTreeObserver.GlobalLayout += (s, e) => {
-					Rect r = new Rect();
-                    //doc: The visible display frame _this_ tells how much of the window that the client area is visible.
-                    rootview.GetWindowVisibleDisplayFrame(r);
-                    // Visible height is the window area not covered by the soft keyboard, e.g. a
-                    // frame from 0 to 1200 with the keyboard up leaves 1200, and the text frame is
-                    // centred within it.
-                    int visibleHeight = r.Bottom - r.Top;
-					noteView.CenterNoteEditTextFrame(visibleHeight);
-				};
+				// The GlobalLayout handler is added on the first touch of the text button only, so
+				// each layout pass runs it once.
+				if (!globalLayoutAdded) {
+					globalLayoutAdded = true;
+					rootview.ViewTreeObserver.GlobalLayout += (s, e) => {
+						Rect r = new Rect();
+						//doc: The visible display frame _this_ tells how much of the window that the client area is visible.
+						rootview.GetWindowVisibleDisplayFrame(r);
+						// Visible height is the window area not covered by the soft keyboard, e.g. a
+						// frame from 0 to 1200 with the keyboard up leaves 1200, and the text frame is
+						// centred within it.
+						int visibleHeight = r.Bottom - r.Top;
+						noteView.CenterNoteEditTextFrame(visibleHeight);
+					};
+				}
 			};
 
 			/*
@@ -266,12 +270,6 @@ namespace RemoteViewer
 
 		protected override void OnPause()
 		{
-			/*
-			 * If we were in the middle of sharing the screen, restart
-			 */
-			if (mApp.GeniusProtocol != null) {
-				mApp.GeniusProtocol.StartCommunication();
-			}
 			base.OnPause();
 		}
 
@@ -337,6 +335,12 @@ namespace RemoteViewer
 
 		protected override void OnStop()
 		{
+			/*
+			 * If we were in the middle of sharing the screen, restart
+			 */
+			if (mApp.GeniusProtocol != null) {
+				mApp.GeniusProtocol.StartCommunication();
+			}
 			base.OnStop();
 		}
 

@@ -291,6 +291,7 @@ namespace RemoteViewer.Protocol {
                       continue;
                   }
                   stopwatch.Stop();
+                  throw new ProtocolException(ProtocolError.ConnectionError);
               }
               keepSpinning = false;                    
           }
@@ -306,7 +307,7 @@ namespace RemoteViewer.Protocol {
       try {
         networkStream = tcpClient.GetStream();
       }
-      catch (Exception) {
+      catch (IOException) {
         throw new ProtocolException(ProtocolError.ConnectionError);        
       }
 
@@ -560,9 +561,15 @@ namespace RemoteViewer.Protocol {
                             break;
                     
                     case ConnectionState.CONNECTED:
-                        if (requests.Count > 0) {
+                        Request next = null;
+                        lock(requests) {
+                            if (requests.Count > 0) {
+                                next = requests.Dequeue();
+                            }
+                        }
+                        if (next != null) {
                             // execute requests on queue
-                            requests.Dequeue().Execute(stream);
+                            next.Execute(stream);
                         }
                         else {
                             // always request a refresh so that mouse movements are shown

@@ -36,7 +36,7 @@ namespace RemoteViewer.Protocol {
             }
             bytesRead += num;
           }
-          catch {
+          catch (Exception e) when (!(e is ProtocolException)) {
             throw new ProtocolException(ProtocolError.ProtocolError);
           }
         }

@@ -105,7 +105,7 @@ namespace RemoteViewer.Protocol {
       CompressedDataBuffer.Clear();
       Stream.ReadBytes(CompressedDataBuffer, (int)dataSize);  
 
-      Stream.ReadBytes(FrameData, NumBytesPerFrame);
+      CompressedDataBuffer.CopyBytes((int)dataSize, FrameData, 0);
     }
 
     private void DecodeUncompressedJpeg() {
