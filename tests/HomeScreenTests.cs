@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using AndroidHost;
@@ -8,6 +9,7 @@ using Panel;
 using RemoteViewer;
 using Xunit;
 using ZALVEBEX.Utils;
+using ZALVEBEX.Views;
 
 namespace Tests
 {
@@ -107,6 +109,15 @@ namespace Tests
 
             Start ();
             Assert.DoesNotContain ("checkBoxAllowAnalytics", host.Execute ("screen"));
+        }
+
+        [Fact]
+        public void AnOutlinedWaterMarkWithNoTextIsDrawn ()
+        {
+            // Built as Util.PrepareFreeText builds the trial banner.
+            var mark = new WaterMark (new Activity (), 2f, true, 0x4B00FF00, 0f) { Text = "" };
+            var draw = Task.Run (() => mark.Draw (new Android.Graphics.Canvas (Android.Graphics.Bitmap.CreateBitmap (200, 40, Android.Graphics.Bitmap.Config.Argb8888))));
+            Assert.True (draw.Wait (5000));
         }
 
         [Fact]

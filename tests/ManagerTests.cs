@@ -134,6 +134,12 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void AnAppWithNoAddressMatchesNothing ()
+        {
+            Assert.False (new RemoteApplication ().Matches (new RemoteApplication ("Panel", System.Net.IPAddress.Loopback, 8080, 6002)));
+        }
+
         List<RemoteApplication> Discover ()
         {
             var done = new ManualResetEventSlim ();

@@ -131,16 +131,16 @@ namespace ZALVEBEX
 				IPEndPoint broadcastEndpoint = new IPEndPoint (IPAddress.Broadcast, 5001);
 				IPEndPoint localEndpoint = new IPEndPoint (address, 0);
 
-				// Binding to the interface address with routing disabled keeps the broadcast on
-				// that interface's link.
-				sock.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);       //Bind global socket to address
-				sock.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-				sock.Bind (localEndpoint);
-
 				//Make and transmit requests
 				try {
+					// Binding to the interface address with routing disabled keeps the broadcast on
+					// that interface's link.
+					sock.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);       //Bind global socket to address
+					sock.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+					sock.Bind (localEndpoint);
+
 					// Both query versions go out so that servers speaking either format reply. A
-					// send failure skips only this interface.
+					// bind or send failure skips only this interface.
 					sock.SendTo (v01Query, broadcastEndpoint);
 					sock.SendTo (v02Query, broadcastEndpoint);
 				} catch (Exception e) {

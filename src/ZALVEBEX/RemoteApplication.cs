@@ -151,8 +151,8 @@ namespace ZALVEBEX
 			if (ra == null)
 				return false;
 
-			// Throws if this instance has no address.
-			return Address.Equals(ra.Address);
+			// An instance with no address matches nothing.
+			return Address != null && Address.Equals(ra.Address);
 		}
 
 		/// <summary>

@@ -112,6 +112,7 @@ namespace ZALVEBEX.Utils
                 int idx = favoriteList.FindIndex(item => app.Matches(item));
                 if (idx != -1) {
                     favoriteList [idx].CopyDiscoveryInfo (app);
+                    matched = true;
                 } else {
                     favoriteList.Add (app);
                 }

@@ -39,8 +39,9 @@ namespace ZALVEBEX.Utils
 
       public void Add(K key, V value)
       {
-         LinkedListNode<LruCacheNode<K,V>> node = m_oMainList.AddFirst(new LruCacheNode<K,V>(key, value));
+         LinkedListNode<LruCacheNode<K,V>> node = new LinkedListNode<LruCacheNode<K,V>>(new LruCacheNode<K,V>(key, value));
          m_oMainDict.Add(key,node);
+         m_oMainList.AddFirst(node);
 
          // Checked after inserting, so the count never stays above m_iMaxItems. With size 2,
          // adding A, B, C evicts A and disposes it if it is IDisposable.

@@ -77,7 +77,7 @@ namespace ZALVEBEX.Utils
 
         private ThumbnailUpdateChecker mUpdateChecker;
         /// <summary>
-        /// One temp file serves every download; only the single checker thread writes it.
+        /// One temp file serves every download; a checker writes it only under the manager's lock.
         /// </summary>
         private static readonly string tempThumb = Util.GetPrivateApplicationFolder () + "/thumb.tmp";
 
@@ -254,7 +254,9 @@ namespace ZALVEBEX.Utils
                 using (Stream stream = File.Create(cacheListPath)) {
                     BinaryFormatter binaryFormatter = new BinaryFormatter ();
 
-                    binaryFormatter.Serialize (stream, this.cacheList);
+                    lock(cacheList) {
+                        binaryFormatter.Serialize (stream, this.cacheList);
+                    }
 
                     stream.Close ();
                 }
@@ -394,7 +396,7 @@ namespace ZALVEBEX.Utils
                                 // is rescheduled unless the checker was disposed.
                                 bool retry = true;
                                 try {
-                                    if (this.AttemptRefresh (info)) {
+                                    if (this.AttemptRefresh (ref info)) {
                                         retry = false;
                                     }
                                 } catch (Exception e) {
@@ -416,7 +418,7 @@ namespace ZALVEBEX.Utils
             /// unchanged. On FAIL, the file and bitmap are dropped and listeners are told, so they
             /// can clear the image.
             /// </summary>
-            private bool AttemptRefresh (ThumbnailRefreshInfo info)
+            private bool AttemptRefresh (ref ThumbnailRefreshInfo info)
             {
                 RemoteApplication app = info.App;
                 ThumbnailCacheItem cache = info.CacheItem;
@@ -444,15 +446,19 @@ namespace ZALVEBEX.Utils
                 if (this.mIsDisposed) {
                     return true;
                 }
-                using (NoKeepAliveWebClient webClient = new NoKeepAliveWebClient ()) {
-                    webClient.DownloadFile (app.ThumbnailUrl, ThumbnailManager.tempThumb);
+                // A checker replaced by ResetRefreshList may still be downloading, so the temp
+                // file is written under the manager's lock.
+                lock(this.mManager) {
+                    using (NoKeepAliveWebClient webClient = new NoKeepAliveWebClient ()) {
+                        webClient.DownloadFile (app.ThumbnailUrl, ThumbnailManager.tempThumb);
+                    }
+                    // LastModified is null while the file is copied, so GetThumbnailObject, which
+                    // locks the same item, does not decode a half-written file.
+                    lock(cache) {
+                        cache.LastModified = null;
+                    }
+                    File.Copy (ThumbnailManager.tempThumb, cache.ThumbPath, true);
                 }
-                // LastModified is null while the file is copied, so GetThumbnailObject, which
-                // locks the same item, does not decode a half-written file.
-                lock(cache) {
-                    cache.LastModified = null;
-                }
-                File.Copy (ThumbnailManager.tempThumb, cache.ThumbPath, true);
                 lock(cache) {
                     cache.LastModified = lastModified;
                     // Forces the new file to be decoded on the next request.

@@ -114,9 +114,9 @@ namespace ZALVEBEX.Views
 			// it changes.
 			widthScreen = ((Activity)mContext).WindowManager.DefaultDisplay.Width;
 
-			if (attrs != null) {
-				// Reads the attributes by position from index 11: fill flag, fill color, stroke
-				// width, then an optional rotation angle.
+			if (attrs != null && attrs.AttributeCount >= 14) {
+				// Reads the attributes by position from index 11, when there are that many: fill
+				// flag, fill color, stroke width, then an optional rotation angle.
 				int i = 11;
 				ifFillColor = attrs.GetAttributeBooleanValue (i++, false);
 				fillColor = attrs.GetAttributeIntValue (i++, 0);
@@ -152,7 +152,8 @@ namespace ZALVEBEX.Views
 
 		/// <summary>
 		/// Grows the size one step at a time until the text is wider than desiredWidth, then backs
-		/// off one step and caps the result at 90. The paint's own size is put back afterward.
+		/// off one step; it stops past 90 and caps the result at 90. The paint's own size is put
+		/// back afterward.
 		/// </summary>
 		protected int GetFontSizeToFitWidth (string text, Paint paint, float desiredWidth) {
 			int savedTextSize = (int)paint.TextSize;
@@ -160,7 +161,7 @@ namespace ZALVEBEX.Views
 			Rect r = new Rect ();
 			bool keepLooking = false;
 
-			while (!keepLooking) {
+			while (!keepLooking && testTextSize <= 90) {
 				paint.TextSize = testTextSize;
 				paint.GetTextBounds (text, 0, text.Length, r);
 				int width = r.Width ();
