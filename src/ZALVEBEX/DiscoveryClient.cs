@@ -155,7 +155,6 @@ namespace ZALVEBEX
 				sendSuccess = true;
 				
 				//Wait for and process responses to request.
-				const int MAX_MESSAGE_LENGTH = 1024;
 				var msg = new byte[MAX_MESSAGE_LENGTH];
 
 				// Waits up to 2 seconds (2,000,000 microseconds) for each reply; the interface is
@@ -252,7 +251,7 @@ namespace ZALVEBEX
 
 				bool hasDiscoveryService = false;
 				Json.JsonObject airApplication = null;
-				Json.JsonObject discoveryApplication = null;
+				Json.JsonObject airPlusApplication = null;
 
 				// A server may list several services; the last matching entry of each kind wins.
 				foreach (var service in aboutServices) {
@@ -287,7 +286,7 @@ namespace ZALVEBEX
 								}
 							case SERVICE_AIRPLUS:
 								{
-									discoveryApplication = obj;
+									airPlusApplication = obj;
 									if (findService.HasFlag (DiscoverableServices.TABLETTARGET)) {
 										hasDiscoveryService = true;
 									}
@@ -309,15 +308,15 @@ namespace ZALVEBEX
 					AirPort = (ushort)airApplication ["port"];
 				}
 				ushort AirPlusPort = 0;
-				if (discoveryApplication != null) {
-					AirPlusPort = (ushort)discoveryApplication ["port"];
+				if (airPlusApplication != null) {
+					AirPlusPort = (ushort)airPlusApplication ["port"];
 				}       
             
 				String thumbnail = null;
 
 				// When a thumbnail port is given, it replaces the HTTP port taken from the "air+"
 				// entry.
-				if ((null != airApplication) && ((Json.JsonObject)airApplication).ContainsKey ("thumbnailport")) {
+				if ((null != airApplication) && airApplication.ContainsKey ("thumbnailport")) {
 					AirPlusPort = (ushort)airApplication ["thumbnailport"];
 					thumbnail = RemoteApplication.AIR_THUMBNAIL_FILENAME;
 				}
@@ -358,7 +357,7 @@ namespace ZALVEBEX
 		}
 		/// Constructs the bytes of the water fire query.
 		byte[] GenerateV01Query (ushort bitmask) {
-			return new byte[6]{ (QUERY_HEADER >> 8) & 0xFF, QUERY_HEADER & 0xFF, DISCOVERY_VERSION_MAJOR, DISCOVERY_VERSION_MINOR, (byte)(bitmask >> 8), (byte)bitmask };
+			return new byte[V01_QUERY_LENGTH]{ (QUERY_HEADER >> 8) & 0xFF, QUERY_HEADER & 0xFF, DISCOVERY_VERSION_MAJOR, DISCOVERY_VERSION_MINOR, (byte)(bitmask >> 8), (byte)bitmask };
 		}
 
 		byte[] GenerateV02Query (DiscoverableServices findService) {
@@ -427,14 +426,14 @@ namespace ZALVEBEX
 			if (null != nifs) {
 				while (nifs.HasMoreElements) {
 
-					var nif = (NetworkInterface)nifs.NextElement ().JavaCast<NetworkInterface> ();
+					var nif = nifs.NextElement ().JavaCast<NetworkInterface> ();
 
-					IEnumeration ife = (IEnumeration)nif.InetAddresses;
+					IEnumeration ife = nif.InetAddresses;
 
 					if (null != ife) {
 						while (ife.HasMoreElements) {
 
-							var ifa = (InetAddress)ife.NextElement ().JavaCast<InetAddress> ();
+							var ifa = ife.NextElement ().JavaCast<InetAddress> ();
 
 							IPAddress parsedAddress;
 
@@ -458,7 +457,7 @@ namespace ZALVEBEX
 			private const string UNDEFINED = "0.0.0.0";
 
 			public static IPAddress ReturnSubnetmask (string ipaddress) {
-				uint IP = ReturnFirtsOctet (ipaddress);
+				uint IP = ReturnFirstOctet (ipaddress);
 				string subnetmask;
 
 				if (IP >= 0 && IP <= 127) {
@@ -476,7 +475,7 @@ namespace ZALVEBEX
 				return IPAddress.Parse (subnetmask);
 			}
 
-			public static uint ReturnFirtsOctet (string ipAddress) {
+			public static uint ReturnFirstOctet (string ipAddress) {
                 
 
 				IPAddress parsedAddress;
