@@ -330,7 +330,7 @@ namespace ZALVEBEX.Utils
             {
                 public DateTime NextCheck;
                 public RemoteApplication App;
-                public ThumbnailManager.ThumbnailCacheItem CacheItem;
+                public ThumbnailCacheItem CacheItem;
 
                 public TimeSpan RefreshInterval;
                 public int AttemptCount;
@@ -346,7 +346,7 @@ namespace ZALVEBEX.Utils
                 mUpdateThread.Start ();
             }
 
-            public void QueueThumbnailUpdate (RemoteApplication app, ThumbnailManager.ThumbnailCacheItem item)
+            public void QueueThumbnailUpdate (RemoteApplication app, ThumbnailCacheItem item)
             {
                 lock(this.mAddedApps) {
                     if (this.mAddedApps.Contains (app)) {
@@ -354,8 +354,7 @@ namespace ZALVEBEX.Utils
                     }
                     this.mAddedApps.Add (app);
                 }
-                ThumbnailManager.ThumbnailUpdateChecker.ThumbnailRefreshInfo info;
-                info = default(ThumbnailManager.ThumbnailUpdateChecker.ThumbnailRefreshInfo);
+                ThumbnailRefreshInfo info = default(ThumbnailRefreshInfo);
                 info.App = app;
                 info.CacheItem = item;
                 info.RefreshInterval = ThumbnailManager.MEDIUM_REFRESH;
@@ -379,7 +378,7 @@ namespace ZALVEBEX.Utils
             private void UpdateThread ()
             {
                 while (!this.mIsDisposed) {
-                    PriorityNode<DateTime, ThumbnailManager.ThumbnailUpdateChecker.ThumbnailRefreshInfo> priorityNode = this.mUpdateCheckQueue.Peek ();
+                    PriorityNode<DateTime, ThumbnailRefreshInfo> priorityNode = this.mUpdateCheckQueue.Peek ();
                     if (priorityNode == null) {
                         this.mResetThread.WaitOne ();
                     } else {
@@ -391,7 +390,7 @@ namespace ZALVEBEX.Utils
                         } else {
                             priorityNode = this.mUpdateCheckQueue.Dequeue ();
                             if (priorityNode != null && !this.mIsDisposed) {
-                                ThumbnailManager.ThumbnailUpdateChecker.ThumbnailRefreshInfo info = priorityNode.Value;
+                                ThumbnailRefreshInfo info = priorityNode.Value;
                                 // Stays true when the refresh returns false or throws, so the item
                                 // is rescheduled unless the checker was disposed.
                                 bool retry = true;
@@ -473,7 +472,7 @@ namespace ZALVEBEX.Utils
             {
                 // Five checks at most per queued app: the first runs immediately, the rest one
                 // RefreshInterval apart.
-                if (info.AttemptCount >= 5) {
+                if (info.AttemptCount >= MAX_ATTEMPTS) {
                     return;
                 }
                 info.NextCheck = ((info.AttemptCount == 0) ? DateTime.Now : (DateTime.Now + info.RefreshInterval));
