@@ -9,7 +9,7 @@ namespace ZALVEBEX
     public class NoKeepAliveWebClient: WebClient
     {
 
-        private int mTimeoutCounter;
+        private int mTimeout;
         /// <summary>
         /// Each request gets its own connection (no keep-alive) and the configured timeout in
         /// milliseconds.
@@ -21,13 +21,13 @@ namespace ZALVEBEX
             {
                 (request as HttpWebRequest).KeepAlive = false;
             }
-            request.Timeout = mTimeoutCounter;
+            request.Timeout = mTimeout;
             return request;
         }
 
 		public int Timeout {
-			get => mTimeoutCounter;
-			set => mTimeoutCounter = value;
+			get => mTimeout;
+			set => mTimeout = value;
 		}
 
 		/// <summary>
@@ -37,7 +37,7 @@ namespace ZALVEBEX
 		}
 		public NoKeepAliveWebClient (int timeout)
         {
-            mTimeoutCounter = timeout;
+            mTimeout = timeout;
         }
     }
 }

@@ -437,7 +437,7 @@ namespace ZALVEBEX.DataHandling
 
 		/// <summary>
 		/// Assembles the value by hand instead of using ReorderBytes, so only BigEndian and
-		/// LittleEndian are accepted; the four bytes are consumed even when the order is rejected.
+		/// LittleEndian are accepted; the two bytes are consumed even when the order is rejected.
 		/// </summary>
 		public short DecodeShort(ByteOrder byteOrder)
 		{

@@ -95,7 +95,7 @@ namespace ZALVEBEX.Utils
             lock(dataMutex) {
                 for (int i = 0; i < heap.Count; i++) {
                     PriorityNode<K, V> cur = heap [i];
-                    if (cur == (node)) {
+                    if (cur == node) {
                         K oldKey = cur.Key;
                         cur.Key = newPriority;
                         AdjustPosition (i, oldKey);

@@ -159,15 +159,15 @@ namespace ZALVEBEX.Views
 			int savedTextSize = (int)paint.TextSize;
 			int testTextSize = 1;
 			Rect r = new Rect ();
-			bool keepLooking = false;
+			bool sizeFound = false;
 
-			while (!keepLooking && testTextSize <= 90) {
+			while (!sizeFound && testTextSize <= 90) {
 				paint.TextSize = testTextSize;
 				paint.GetTextBounds (text, 0, text.Length, r);
 				int width = r.Width ();
 				if (desiredWidth < width) {
 					testTextSize--;
-					keepLooking = true;
+					sizeFound = true;
 				} else {
 					testTextSize++;
 				}
