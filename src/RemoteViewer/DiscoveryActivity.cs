@@ -1490,8 +1490,7 @@ namespace RemoteViewer
                 // This reports whether the updated thumbnail belongs to a favourite. The thumbnail
                 // callback only asks the nearby adapter when this returns false, so a device in
                 // both lists refreshes only the favourites grid.
-                var temp = favList.Find(item => item.Matches(ra));
-                if (temp != null)
+                if (favList.Find(item => item.Matches(ra)) != null)
                 {
                     NotifyDataSetChanged();
                     return true;
@@ -1663,8 +1662,7 @@ namespace RemoteViewer
 
             internal bool CheckUpdate(RemoteApplication ra)
             {
-                var temp = mApplicationServerList.Find(item => item.Matches(ra));
-                if (temp != null)
+                if (mApplicationServerList.Find(item => item.Matches(ra)) != null)
                 {
                     NotifyDataSetChanged();
                     return true;

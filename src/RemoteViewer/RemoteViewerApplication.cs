@@ -7,7 +7,6 @@ using RemoteViewer;
 using RemoteViewer.Protocol;
 
 using MELNOTRA.Shared.Common.Analytics;
-using ZALVEBEX.Utils;
 
 namespace RemoteViewer
 {
@@ -59,8 +58,6 @@ namespace RemoteViewer
             // change nothing until DestroyGeniusProtocol clears it.
             if (this.GeniusProtocol == null) {
 
-                int requestTimeoutMS = 5000; 
-
                 /* Swap the width/height if the device is not held in the landscape orientation. */ 
                 if (PreferredHeight > PreferredWidth) {
                     // For example, 720 wide by 1280 high is sent as 1280 by 720, while a square
@@ -72,7 +69,7 @@ namespace RemoteViewer
 
                 /* The width and height should only be applied when a connection is being made */ 
                 this.GeniusProtocol = new GeniusProtocol(null, 0, 1000, 5000);
-                this.GeniusProtocol.RequestTimeoutMS = requestTimeoutMS;
+                this.GeniusProtocol.RequestTimeoutMS = 5000;
                 // RetryTimeout is taken as seconds, so a value of 10 gives 10000 ms.
                 this.GeniusProtocol.ConnectTimeoutMS = preferenceManager.RetryTimeout * 1000;
                 this.GeniusProtocol.HostAddress = hostAddress;

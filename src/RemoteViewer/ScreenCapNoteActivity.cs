@@ -78,8 +78,7 @@ namespace RemoteViewer
 
 			// Works on a mutable ARGB_8888 copy so drawing never touches the decoded original;
 			// BitmapFactory.DecodeFile returns an immutable bitmap that cannot back a Canvas.
-			Bitmap temp = capturedBitmap.Copy(Bitmap.Config.Argb8888, true);
-			noteView.initNoteView(temp, mContext);
+			noteView.initNoteView(capturedBitmap.Copy(Bitmap.Config.Argb8888, true), mContext);
 
 			keyboardManager = (InputMethodManager)GetSystemService(Context.InputMethodService);
 
@@ -98,9 +97,8 @@ namespace RemoteViewer
 			shareButton.Click += (sender, eve) => {
 				noteView.BuildDrawingCache(true);
 				Bitmap drawnBitmap = noteView.GetBitmap();
-				string temppath = Util.GetCacheDirectory();
 				// Always the same file name, so each share overwrites the previous image.
-				sharefile = new Java.IO.File(temppath, "ToShare.jpg");
+				sharefile = new Java.IO.File(Util.GetCacheDirectory(), "ToShare.jpg");
 				using (FileStream fs = System.IO.File.Create(sharefile.AbsolutePath))
 				{
 					drawnBitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, fs);
@@ -165,9 +163,8 @@ namespace RemoteViewer
 			 */
 			addText = FindViewById<Button>(Resource.Id.CapNote_addTextButton);
 			addText.Click += (sender, e) => {
-                string text = editText.Text;
-					noteView.DrawText(text);
-					EnableDrawing();
+				noteView.DrawText(editText.Text);
+				EnableDrawing();
 			};
 
 			/*

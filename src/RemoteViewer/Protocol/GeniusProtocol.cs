@@ -359,9 +359,9 @@ namespace RemoteViewer.Protocol {
       if (encryptionKey == 0) {
         UnicodeEncoding unicodeEncoding = new UnicodeEncoding();
         buffer.EncodeUshort((ushort)(cachedUsername.Length), byteOrder);
-        buffer.SetBytes((byte[])unicodeEncoding.GetBytes(cachedUsername));
+        buffer.SetBytes(unicodeEncoding.GetBytes(cachedUsername));
         buffer.EncodeUshort((ushort)(cachedPassword.Length), byteOrder);
-        buffer.SetBytes((byte[])unicodeEncoding.GetBytes(cachedPassword));
+        buffer.SetBytes(unicodeEncoding.GetBytes(cachedPassword));
       }
 
       if (stream == null) {

@@ -21,7 +21,6 @@ namespace RemoteViewer.Protocol {
     {
       ByteOrder byteOrder = ByteOrder.LittleEndian;
       DataBuffer buffer = new DataBuffer(TOUCH_REQUEST_LENGTH);
-      ProtocolStream s = stream;
 
       buffer.EncodeUshort(TOUCH_REQUEST_ID, byteOrder);
       buffer.EncodeUshort(0, byteOrder);
@@ -35,7 +34,7 @@ namespace RemoteViewer.Protocol {
       }
       buffer.EncodeUshort((ushort)X, byteOrder);
       buffer.EncodeUshort((ushort)Y, byteOrder);
-      s.WriteBytes(buffer);
+      stream.WriteBytes(buffer);
     }
   }
 }
