@@ -1248,7 +1248,7 @@ namespace RemoteViewer
             SavedInstanceState.PutBoolean("IsWarningDialogShowing", mIsWarningDialogShowing);
             SavedInstanceState.PutBoolean("IsCheckboxChecked", mIsCheckboxChecked);
             SavedInstanceState.PutString("WarningDialogAddress", mWarningDialogAddress);
-            SavedInstanceState.PutInt("WarningDialogPort", (int)mWarningDialogPort);
+            SavedInstanceState.PutInt("WarningDialogPort", mWarningDialogPort);
             SavedInstanceState.PutBoolean("WarningDialogAccepted", mApp.WarningDialogAccepted);
         }
 

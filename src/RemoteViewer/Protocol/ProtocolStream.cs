@@ -21,7 +21,6 @@ namespace RemoteViewer.Protocol {
 
     public void ReadBytes(byte[] dataBuffer, int numBytesToRead, int offset = 0)
     {
-      int attempts = 0;
       int bytesRead = 0;
 
       while (bytesRead < numBytesToRead)
@@ -44,7 +43,6 @@ namespace RemoteViewer.Protocol {
         {
           throw new ProtocolException(ProtocolError.StreamReadTimeOut);
         }
-        attempts++;
       }
     }
 
